@@ -21,12 +21,12 @@ namespace LormeDex.Tests
             }
         }
 
-        // For calls that block: fails instead of hanging when the call does not return.
         public static void Returns(Action call)
         {
-            Assert.True(Task.Run(call).Wait(30000), "call did not return in time");
+            Returns(() => { call(); return true; });
         }
 
+        // For calls that block: fails instead of hanging when the call does not return.
         public static T Returns<T>(Func<T> call)
         {
             var task = Task.Run(call);
