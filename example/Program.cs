@@ -36,7 +36,6 @@ namespace LormeDex.Example
             log("quoted: " + "lorme".Quot1() + " " + "dex".Quot2() + " " + "mid".SurroundWith("--"));
 
             while (Volatile.Read(ref rounds) < 3)Thread.Sleep(10);
-            holder.PauseWait();
             holder.StopWait();
             keeper.StopAndWait();
 
