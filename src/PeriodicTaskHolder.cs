@@ -99,7 +99,8 @@ namespace LormeDex
 
         /// <summary>
         /// Blocks until the worker finishes its current round and reports Paused, so no job runs
-        /// after this returns; does nothing once stopped.
+        /// after this returns; does nothing once stopped, and returns too when the worker is not
+        /// running (not started yet, or ended by a Stop while waiting).
         /// </summary>
         public void PauseWait()
         {
@@ -108,7 +109,7 @@ namespace LormeDex
             {
                 if (pauseMark == PauseState.NonePause)pauseMark = PauseState.Pausing;
             }
-            while(pauseMark!=PauseState.Paused)
+            while(pauseMark!=PauseState.Paused && maintanceThd.IsAlive)
             {
                 Thread.Sleep(1);
             }
@@ -149,8 +150,15 @@ namespace LormeDex
                 // Jobs run concurrently with this sleep, so one round lasts the longer of the gap
                 // and the slowest job, never less than the gap.
                 Thread.Sleep(gap);
-                // A job that throws makes WaitAll throw, which ends this thread.
-                Task.WaitAll(tasks.ToArray());
+                // A job that throws makes WaitAll throw; its error is dropped so this thread lives
+                // on and the next round runs every job again.
+                try
+                {
+                    Task.WaitAll(tasks.ToArray());
+                }
+                catch (AggregateException)
+                {
+                }
                 // The lock is taken and released by hand because the paused branch must release it
                 // before spinning, while the other path releases it below.
                 Monitor.Enter(pauseEntrance);

@@ -28,6 +28,8 @@ namespace LormeDex.Tests
             {
                 Assert.NotNull(holder.AddTask(() => Interlocked.Increment(ref a)));
                 holder.AddTask("key", () => Interlocked.Increment(ref b));
+                // A job that throws neither ends the holder nor the process.
+                holder.AddTask(() => { throw new InvalidOperationException("job fails"); });
                 Wait.Until(() => Volatile.Read(ref a) >= 3 && Volatile.Read(ref b) >= 3);
             });
         }
@@ -97,6 +99,9 @@ namespace LormeDex.Tests
             Wait.Returns(running.PauseWait);
             running.Pause();
             Assert.Equal(PeriodicTaskHolder.PauseState.NonePause, running.PauseMark);
+
+            // A holder never started has no round to wait for.
+            Wait.Returns(new PeriodicTaskHolder(5).PauseWait);
         }
     }
 }
