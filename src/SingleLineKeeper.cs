@@ -16,34 +16,16 @@ namespace LormeDex
             {
                 get
                 {
-                    bool tknReleased = false;
-                    try
+                    lock (this)
                     {
-                        Monitor.Enter(this, ref tknReleased);
                         return result;
-                    }
-                    finally
-                    {
-                        if (tknReleased)
-                        {
-                            Monitor.Exit(this);
-                        }
                     }
                 }
                 set
                 {
-                    bool tknReleased = false;
-                    try
+                    lock (this)
                     {
-                        Monitor.Enter(this, ref tknReleased);
                         result = value;
-                    }
-                    finally
-                    {
-                        if (tknReleased)
-                        {
-                            Monitor.Exit(this);
-                        }
                     }
                 }
             }
@@ -182,21 +164,12 @@ namespace LormeDex
             {
                 throw new InvalidOperationException("单线操作模块已经停止,不能再添加任务了");
             }
-            bool tkenReleased = false;
-            try
+            lock (wqEntrance)
             {
-                Monitor.Enter(wqEntrance, ref tkenReleased);
                 if (workQue.Count < WorkQueMaxCount){
                     workQue.Enqueue(behv);
                 }else{
                     throw new WorkOverFlowException("工作队列已满,无法添加更多工作。考虑是否是并发的行为太多或工作持续时间太久所致,不推荐这样的操作方式。");
-                }
-            }
-            finally
-            {
-                if (tkenReleased)
-                {
-                    Monitor.Exit(wqEntrance);
                 }
             }
         }
@@ -212,23 +185,13 @@ namespace LormeDex
                 {
                     try
                     {
-                        bool tokenReleased = false;
-                        try
+                        lock (wqEntrance)
                         {
-                            Monitor.Enter(wqEntrance, ref tokenReleased);
-
                             // Despite its name, empMark is true when the queue has work.
                             empMark = !(workQue.Count == 0);
                             if (empMark)
                             {
                                 act = workQue.Dequeue();
-                            }
-                        }
-                        finally
-                        {
-                            if (tokenReleased)
-                            {
-                                Monitor.Exit(wqEntrance);
                             }
                         }
                         if (empMark)
