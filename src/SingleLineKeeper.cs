@@ -35,7 +35,7 @@ namespace LormeDex
 
             public Action<RT> callBack;
 
-            public System.Exception exception = null;
+            public Exception exception = null;
 
         }
         public class SLResult<RT>
@@ -55,7 +55,7 @@ namespace LormeDex
                 }
             }
 
-            public System.Exception CurError
+            public Exception CurError
             {
                 get
                 {
@@ -70,14 +70,14 @@ namespace LormeDex
             public void SetCallBack(Action<RT> callBack)
             {
                 core.callBack = callBack;
-                Task.Run((() =>
+                Task.Run(() =>
                 {
                     WaitFinish();
                     if (core.exception == null && callBack != null)
                     {
                         callBack(core.Result);
                     }
-                }));
+                });
             }
 
             /// <summary>
@@ -179,7 +179,7 @@ namespace LormeDex
             try
             {
                 Action act = null;
-                bool empMark = false;
+                bool hasWork = false;
                 var spw = new SpinWait();
                 while (runMark)
                 {
@@ -187,14 +187,13 @@ namespace LormeDex
                     {
                         lock (wqEntrance)
                         {
-                            // Despite its name, empMark is true when the queue has work.
-                            empMark = !(workQue.Count == 0);
-                            if (empMark)
+                            hasWork = workQue.Count != 0;
+                            if (hasWork)
                             {
                                 act = workQue.Dequeue();
                             }
                         }
-                        if (empMark)
+                        if (hasWork)
                         {
                             // A job was found, so spinning restarts from its shortest wait.
                             spw.Reset();
@@ -289,7 +288,7 @@ namespace LormeDex
         {
             SLResult<object> inner;
             
-            public System.Exception CurError
+            public Exception CurError
             {
                 get
                 {
