@@ -31,7 +31,7 @@ namespace LormeDex
         public PeriodicTaskHolder(int gapMilliSec)
         {
             gap = gapMilliSec;
-            maintanceThd = new Thread(new ThreadStart(this.AnmMaintance));
+            maintanceThd = new Thread(AnmMaintance);
         }
 
         public void Start()
@@ -75,8 +75,7 @@ namespace LormeDex
         {
             lock (taskEntrance)
             {
-                int i = 0;
-                for (; i < taskPairs.Count; ++i)
+                for (int i = 0; i < taskPairs.Count; ++i)
                 {
                     // Keys match by reference, and only the first matching entry is removed.
                     if (object.ReferenceEquals(taskPairs[i].Key,key))
@@ -137,14 +136,11 @@ namespace LormeDex
             var tasks = new List<Task>();
             while(runMark){
                 tasks.Clear();
-                int i;
-                Task tsk;
                 lock (taskEntrance)
                 {
-                    for(i = 0;i < taskPairs.Count;++i)
+                    for(int i = 0;i < taskPairs.Count;++i)
                     {
-                        tsk = Task.Run(taskPairs[i].Value);
-                        tasks.Add(tsk);
+                        tasks.Add(Task.Run(taskPairs[i].Value));
                     }
                 }
                 // Jobs run concurrently with this sleep, so one round lasts the longer of the gap
@@ -182,7 +178,6 @@ namespace LormeDex
                     Monitor.Exit(pauseEntrance);
                 }
             }
-            return;
         }
 
     }
